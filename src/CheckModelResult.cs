@@ -1,0 +1,14 @@
+namespace Galrarix.Api
+{
+    public class CheckModelResult
+    {
+        public int ExistFeature
+        {
+            get; set;
+        }
+        public int ExistStep
+        {
+            get; set;
+        }
+    }
+}
