@@ -23,25 +23,25 @@ namespace Galrarix.Api
         /// </summary>
 		public static bool ExistPriceDB(string prodid)
 		{
-			string path = GetProdPath(prodid) + @"\db\ProdSku.db";
+			string path = GetProdPath(prodid) + @"/db/ProdSku.db";
 
 			return File.Exists(path);
 		}
         public static string GetProdPath(string prodid)
         {
-            string path = FilePath + @"\pkg\" + prodid.Substring(0, 2)
-                + @"\" + prodid.Substring(2, 4) + @"\" + prodid;
+            string path = FilePath + @"/pkg/" + prodid.Substring(0, 2)
+                + @"/" + prodid.Substring(2, 4) + @"/" + prodid;
             return path;
         }
         public static string GetContractPath(string orderId)
         {
-            string path = FilePath + @"\contract\" + orderId.Substring(0, 4)
-                + @"\" + orderId.Substring(4, 4) + @"\" + orderId + @"\";
+            string path = FilePath + @"/contract/" + orderId.Substring(0, 4)
+                + @"/" + orderId.Substring(4, 4) + @"/" + orderId + @"/";
             return path;
         }
         public static int GetDbVersion(string prodid)
         {
-            string path = Config.GetProdPath(prodid) + @"\db\";
+            string path = Config.GetProdPath(prodid) + @"/db/";
             if (Directory.Exists(path))
             {
                 string[] p_dirs = Directory.GetDirectories(path);
@@ -67,7 +67,7 @@ namespace Galrarix.Api
         }
         public static int GetdwgVersion(string prodid)
         {
-            string path = Config.GetProdPath(prodid) + @"\dwg\";
+            string path = Config.GetProdPath(prodid) + @"/dwg/";
             if (Directory.Exists(path))
             {
                 string[] p_dirs = Directory.GetDirectories(path);
@@ -93,7 +93,7 @@ namespace Galrarix.Api
         }
         public static int GetProdVersion(string prodid)
         {
-            string path = Config.GetProdPath(prodid) + @"\mx\";
+            string path = Config.GetProdPath(prodid) + @"/mx/";
             if (Directory.Exists(path))
             {
                 string[] p_dirs = Directory.GetDirectories(path);
@@ -120,35 +120,35 @@ namespace Galrarix.Api
         public static string GetProdMxPath(string prodid)
         {
             int ver = GetProdVersion(prodid);
-            return GetProdPath(prodid) + @"\mx\" + ver + @"\"; ;
+            return GetProdPath(prodid) + @"/mx/" + ver + @"/"; ;
         }
         public static string GetRssPicPath(int picID, int picType)
         {
-            string path = FilePath + @"\Rss";
+            string path = FilePath + @"/Rss";
             switch (picType)
             {
                 case 1:
-                    path += @"\News";
+                    path += @"/News";
                     break;
                 case 2:
-                    path += @"\Expo";
+                    path += @"/Expo";
                     break;
             }
-            path += @"\" + Math.Ceiling((decimal)picID / 1000) * 1000 + @"\" + picID + @"\";
+            path += @"/" + Math.Ceiling((decimal)picID / 1000) * 1000 + @"/" + picID + @"/";
             return path;
         }
 
         public static string GetTempletPicPath(string TempletID, int CompID)
         {
-            string path = FilePath + @"\Templet\" + TempletID+@"\Comp\";
-            path += @"" + Math.Ceiling((decimal)CompID / 1000) * 1000 + @"\" + CompID + @"\";
+            string path = FilePath + @"/Templet/" + TempletID+@"/Comp/";
+            path += @"" + Math.Ceiling((decimal)CompID / 1000) * 1000 + @"/" + CompID + @"/";
             return path;
         }
 
         public static void PicSave(string PicTempID, int ID, int Type)
         {
             string path = GetRssPicPath(ID, Type);//保存新图片路径
-            string TempPath = FilePath + @"\Rss\Temp\" + PicTempID + ".jpg";//缓存图片路径
+            string TempPath = FilePath + @"/Rss/Temp/" + PicTempID + ".jpg";//缓存图片路径
             DirectoryInfo dir = new DirectoryInfo(path);
             if(!dir.Exists)
             {

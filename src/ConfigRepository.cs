@@ -28,7 +28,7 @@ namespace Galrarix.Api
             if (!(this.IsPriceDB??false))
             {
                 this.conn?.Dispose();
-                string dbPath = Config.GetProdPath(prodid) + @"\db\ProdSku.db";
+                string dbPath = Config.GetProdPath(prodid) + @"/db/ProdSku.db";
                 if (this.OpenDatabase(dbPath))
                 { this.IsPriceDB = true; }
             }
@@ -39,7 +39,7 @@ namespace Galrarix.Api
             if (this.IsPriceDB ?? true)
             {
                 this.conn?.Dispose();
-                string dbPath = Config.GetProdPath(prodid) + @"\db\" + Config.GetDbVersion(prodid) + @"\data.db";
+                string dbPath = Config.GetProdPath(prodid) + @"/db/" + Config.GetDbVersion(prodid) + @"/data.db";
                 if (this.OpenDatabase(dbPath))
                 { this.IsPriceDB = false; }
             }
@@ -131,6 +131,7 @@ namespace Galrarix.Api
         }
         public bool HasTable(string tableName)
         {
+            if (conn == null) return false;
             string sql = "select * from sqlite_master where type='table' and lower(name)=lower('"+ (tableName ?? "").Replace("'", "''") + "')";
             DataSet ds = helper.Query(conn, sql);
             if (ds.Tables[0].Rows.Count > 0)

@@ -230,6 +230,7 @@ namespace Galrarix.Api
             if (ds_manual != null)
             {
                 InitManualRely(ds_manual);
+                FormatInputKeys(config, ds_manual.Tables[0].Select("IsBuy=1"), config.ParamID, config.SelConfigs.FirstOrDefault(x => x.ID == config.ParamID)?.Value ?? "");
                 GetItem(config, ds_manual, itemQueue, forBuild);
             }
 
@@ -632,7 +633,7 @@ namespace Galrarix.Api
                     dim.Params.Add(new DimensionParamValue
                     {
                         Name = row["AltDataFile"].ToString(),
-                        Type = (string.Compare(name, "ConfigName", true) == 0 ? DimensionParamType.PartName : DimensionParamType.ConfigParam),
+                        Type = (string.Compare(name, "ConfigName", true) == 0 ? DimensionParamType.ConfigName : DimensionParamType.ConfigSel),
                         Value = m_item?.Value
                     });
                 }
@@ -1081,7 +1082,7 @@ namespace Galrarix.Api
                     gridString = gridString.Replace("<grid" + itemId + ">", item.Values[0]);
                 }
             }
-            if (forLength)
+            if (forLength && !gridString.Contains("<grid"))
             {
                 return dal.GetCalcFloat(gridString).ToString("0.##");
             }
@@ -1109,7 +1110,7 @@ namespace Galrarix.Api
             {
                 return logic;
             }
-            return logic.Replace(key, "'" + key + "'").Replace(value, "'" + value + "'");
+            return Regex.Replace(logic, "[^=<>]+", m => "'" + m.Value + "'");
         }
 
         /// <summary>
@@ -1207,6 +1208,7 @@ namespace Galrarix.Api
         public void RaiseBatchBuildStepEvent(BatchBuildStepHandler BatchBuildStepEvent)
         {
             DataSet ds_manual = dal.ChangeToManualDB().GetParams();
+            InitManualRely(ds_manual);
             var itemQueue = new List<ItemValue>();
             foreach (DataRow row in ds_manual.Tables[0].Select("IsBuy=1"))
             {

@@ -72,9 +72,9 @@ namespace Galrarix.Api
             helper = new SQLiteHelper(ProdID);
             var sqlMaster = "select [json] from [PKG_JSON] ";
             var ds = helper.Query(sqlMaster);
-            if (ds?.Tables.Count > 0)
+            if (ds?.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
             {
-                // Only the first row is read. If the table exists but is empty, Rows[0] throws.
+                // Only the first row is read; an empty table gives null.
                 return ds.Tables[0].Rows[0][0].ToString();
             }
             else
@@ -89,7 +89,43 @@ namespace Galrarix.Api
         public string AddEqStockIn(int SuppliersID, int ManufacturersID, string OutFacCode, int DevCompID, string DevProdID, string DevSkuID,
             int InNums, DateTime InDate, int CreateUser, DateTime CreateDate, int InStyle = 0)
         {
-            return "";
+            var sql = @"create table if not exists PKG_EqStockIn
+                        (
+                           ID                   varchar,
+                           SuppliersID          int,
+                           ManufacturersID      int,
+                           OutFacCode           varchar,
+                           DevCompID            int,
+                           DevProdID            varchar,
+                           DevSkuID             varchar,
+                           InNums               int,
+                           InDate               datetime,
+                           CreateUser           int,
+                           CreateDate           datetime,
+                           InStyle              int,
+                           primary key (ID)
+                        )";
+            this.ExecuteSql(sql);
+            var id = System.Guid.NewGuid().ToString();
+            sql = "insert into PKG_EqStockIn (ID,SuppliersID,ManufacturersID,OutFacCode,DevCompID,DevProdID,DevSkuID,InNums,InDate,CreateUser,CreateDate,InStyle) " +
+                  "values (@ID,@SuppliersID,@ManufacturersID,@OutFacCode,@DevCompID,@DevProdID,@DevSkuID,@InNums,@InDate,@CreateUser,@CreateDate,@InStyle);";
+            var param = new SQLiteParameter[]
+            {
+                new SQLiteParameter("@ID",id),
+                new SQLiteParameter("@SuppliersID",SuppliersID),
+                new SQLiteParameter("@ManufacturersID",ManufacturersID),
+                new SQLiteParameter("@OutFacCode",OutFacCode),
+                new SQLiteParameter("@DevCompID",DevCompID),
+                new SQLiteParameter("@DevProdID",DevProdID),
+                new SQLiteParameter("@DevSkuID",DevSkuID),
+                new SQLiteParameter("@InNums",InNums),
+                new SQLiteParameter("@InDate",InDate),
+                new SQLiteParameter("@CreateUser",CreateUser),
+                new SQLiteParameter("@CreateDate",CreateDate),
+                new SQLiteParameter("@InStyle",InStyle)
+            };
+            helper.Execute(conn, sql, param);
+            return id;
         }
 
         /// <summary>
@@ -185,9 +221,8 @@ namespace Galrarix.Api
             var sql = "SELECT ItemID   FROM PKG_CFG where ItemName='" + SqlEscape(ItemName) + "';";
             var dt = helper.Query(conn, sql).Tables[0];
             int itemid = 1;
-            // The query returns zero rows when the name is missing, so Rows[0] throws instead of
-            // falling back to 1.
-            if (!string.IsNullOrEmpty(dt.Rows[0][0].ToString()))
+            // The query returns zero rows when the name is missing, and the ID then stays 1.
+            if (dt.Rows.Count > 0 && !string.IsNullOrEmpty(dt.Rows[0][0].ToString()))
             {
                 itemid = int.Parse(dt.Rows[0][0].ToString());
             }
@@ -223,7 +258,7 @@ namespace Galrarix.Api
         {
             // The folder path is split from the first two and next four characters of prodid, so
             // prodid must be at least six characters long.
-            var dbPath = Galrarix.Api.Config.FilePath + @"\pkg\" + prodid.Substring(0, 2) + @"\" + prodid.Substring(2, 4) + @"\" + prodid + @"\db\ProdSku.db";
+            var dbPath = Galrarix.Api.Config.FilePath + @"/pkg/" + prodid.Substring(0, 2) + @"/" + prodid.Substring(2, 4) + @"/" + prodid + @"/db/ProdSku.db";
             return dbPath;
         }
 
@@ -868,7 +903,7 @@ namespace Galrarix.Api
         {
             // Each repository opens its own connection at construction, and that connection is
             // released in Dispose.
-            var conStr = string.Format("Data Source={0};Initial Catalog=sqlite;Integrated Security=True;Max Pool Size=100;Password=DB_PASSWORD_PLACEHOLDER;", dbfile);
+            var conStr = string.Format("Data Source={0};Initial Catalog=sqlite;Integrated Security=True;Max Pool Size=100;Password=<db-password>;", dbfile);
             try
             {
                 return new SQLiteConnection(@conStr).OpenAndReturn();
