@@ -58,6 +58,7 @@ namespace Galrarix.Api
             else
             {
                 this.conn = null;
+                this.IsPriceDB = null;
                 return false; 
             }
         }

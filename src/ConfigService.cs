@@ -417,7 +417,9 @@ namespace Galrarix.Api
                         {
                             var range = item.Values[0];
                             var intRange = GetItemIntRange(range, ds_cfg, inputKeys, itemQueue, ignoreQueue,forBuild);
-                            if (string.IsNullOrEmpty(item.Value))
+                            // A range whose bound still waits for another item gives no hint and
+                            // no check yet.
+                            if (intRange != null && string.IsNullOrEmpty(item.Value))
                             {
                                 if (intRange[2] == 100)
                                 {
@@ -428,7 +430,7 @@ namespace Galrarix.Api
                                     item.Hint = (intRange[0] / 100f).ToString("0.##") + "-" + (intRange[1] / 100f).ToString("0.##") + "#" + (intRange[2] / 100f).ToString("0.##");
                                 }
                             }
-                            else
+                            else if (intRange != null)
                             {
                                 float value;
                                 // A value that does not parse, lies outside [min, max], or is off
@@ -543,6 +545,7 @@ namespace Galrarix.Api
                     {
                         var value = rowList[i][depend.Field].ToString();
                         int[] range = GetItemIntRange(value, ds_cfg, inputKeys, itemQueue, ignoreQueue,forBuild);
+                        if (range == null) continue;
                         int formatValue = (int)((float.Parse(depend.Value) * 100) + 0.5f);
                         if (formatValue < range[0] || formatValue > range[1] || (formatValue - range[0]) % range[2] != 0)
                         {
@@ -762,9 +765,10 @@ namespace Galrarix.Api
                 default:
                     {//处理{画面}|条件一:只读|{画面}text:编辑|{画面}=0:只读|{画面}=1:只读
                         // The display type is the last "|" part; conditions are ignored at
-                        // start-up. Example: "{a}|x:y|combo" gives Combo.
+                        // start-up. Example: "{a}|x:y|combo" gives Combo; a part that does not
+                        // split further, such as a last "x:y", gives Hidden.
                         string[] typeArr = itemType.Trim(new char[] { '{', '}' }).Split(new char[] { '|' });
-                        return GetItemInitType(typeArr[typeArr.Length-1]);
+                        return typeArr.Length > 1 ? GetItemInitType(typeArr[typeArr.Length-1]) : ItemType.Hidden;
                     }
             }
         }
@@ -850,7 +854,7 @@ namespace Galrarix.Api
                 {
                     var value = GetItemIntValue(values[0], ds_cfg, inputKeys, itemQueue, ignoreQueue,forBuild);
                     // A bound that still holds an unresolved <gridN> gives null for the whole
-                    // range; callers that index the result directly will fail on it.
+                    // range; callers then skip the range.
                     if (!value.HasValue) return null;
                     result[0] =value.Value;
                 }
@@ -939,7 +943,7 @@ namespace Galrarix.Api
             dataView.RowFilter = "IsBuy=1";
             dataView.Sort = "AltDataSource";
             List<int> itemIDList = null;
-            string tableName = "";
+            string tableName = null;
             foreach (DataRowView dataRowView in dataView)
             {
                 var table = dataRowView["AltDataSource"].ToString();
@@ -1232,8 +1236,9 @@ namespace Galrarix.Api
             ConfigEntityKey key = new ConfigEntityKey { ID = item.ID };
             config.SelConfigs.Add(key);
             IEnumerable<string> values;
-            // The first item has no earlier choices, so its raw value list is used as is.
-            if (index == 0)
+            // The first item has no earlier choices, so its raw value list is used as is; an Edit
+            // item's raw list is empty, so its ranges are looked up like the later items'.
+            if (index == 0 && item.Type != ItemType.Edit)
             {
                 values = item.Values;
             }
@@ -1248,7 +1253,7 @@ namespace Galrarix.Api
                 List<string> valuelList = new List<string>();
                 foreach (string s in values)
                 {
-                    int[] ranges = GetItemIntRange(s, ds_cfg, config.SelConfigs, itemQueue, null, true);
+                    int[] ranges = GetItemIntRange(s, ds_cfg, config.SelConfigs, new List<ItemValue>(), null, true);
                     // Counts the allowed values: {1000, 5000, 500} gives (4000 / 500) + 1 = 9
                     // points.
                     var count = (ranges[1] - ranges[0]) / ranges[2]+1;
@@ -1256,7 +1261,7 @@ namespace Galrarix.Api
                     // is used; for 9 points the cut is (9 / 5) * 500 = 500, and for 20 points at
                     // step 100 it is 400, giving 1000, 1400, and so on.
                     int cut = count <= 5 ? ranges[2] : (count / 5) * ranges[2];
-                    for (int i = ranges[0]; i <= ranges[1]; i += cut)
+                    for (long i = ranges[0]; i <= ranges[1]; i += cut)
                     {
                         var tempValue = (i / 100f).ToString("0.##");
                         // Several ranges can produce the same value, so each formatted value is

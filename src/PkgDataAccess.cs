@@ -911,8 +911,8 @@ namespace Galrarix.Api
             catch (Exception ex)
             {
                 // An open failure is wrapped in a new exception whose message keeps the SQLite
-                // text. The original exception object is not kept.
-                throw new Exception("未找到可用的模型数据！" + ex.Message);
+                // text, with the original exception as its inner exception.
+                throw new Exception("未找到可用的模型数据！" + ex.Message, ex);
             }
         }
 

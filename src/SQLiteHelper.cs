@@ -188,9 +188,10 @@ namespace Galrarix.Api
         public void ExecuteList(SQLiteConnection conn, List<string> sqllist)
         {
             if (sqllist == null || sqllist.Count == 0) return;
-            // Opens the connection directly instead of through `PrepareCommand`, because the
-            // transaction has to start on an open connection before any statement runs.
-            conn.Open();
+            // Opens the connection, if it is not open yet, directly instead of through
+            // `PrepareCommand`, because the transaction has to start on an open connection before
+            // any statement runs.
+            if (conn.State != ConnectionState.Open) conn.Open();
             SQLiteTransaction trans = conn.BeginTransaction();
             try
             {
@@ -228,7 +229,7 @@ namespace Galrarix.Api
         public void ExecuteList(SQLiteConnection conn, List<SQLInfo> sqllist)
         {
             if (sqllist == null || sqllist.Count == 0) return;
-            conn.Open();
+            if (conn.State != ConnectionState.Open) conn.Open();
             SQLiteTransaction trans = conn.BeginTransaction();
             try
             {
@@ -765,7 +766,7 @@ namespace Galrarix.Api
             // Splits the SQL on its last "order" keyword and the first "by" after it.
             int st = sql.IndexOf("select", StringComparison.OrdinalIgnoreCase);
             int end = sql.LastIndexOf("order", StringComparison.OrdinalIgnoreCase);
-            int o_index = sql.IndexOf("by", end);
+            int o_index = sql.IndexOf("by", end, StringComparison.OrdinalIgnoreCase);
             if (o_index < 0) throw new ArgumentException("SQL命令中未包含有效的排序字段！");
             // o_index + 3 skips "by" plus one separator character. For "select a from t order by a
             // desc" this gives "a desc".

@@ -66,6 +66,8 @@ namespace Galrarix.Api.Tests
             Assert.Equal(new[] { "Red" }, result.Item(2002).Values);
             Assert.Equal(new[] { "A", "B" }, Filter("1=S1", "2002=Red").Item(2001).Values);
             Assert.Equal(new[] { "A" }, Filter("1=S1", "2002=Blue").Item(2001).Values);
+            Package.Layout(extraPrice: "INSERT INTO PKG_CFG (ItemID, ItemName, ItemType, IsBuy, IsSize, AltDataSource, ValueList, IsPrice, IsPublic) VALUES (2002, 'Pack', 'combo', 1, 0, '', '{Box,Bag}', 1, 0);");
+            Assert.Equal(new[] { "Box", "Bag" }, Filter("1=S1").Item(2002).Values);
         }
 
         [Fact]
@@ -74,6 +76,9 @@ namespace Galrarix.Api.Tests
             Package.Layout();
             var ex = Assert.Throws<Exception>(() => Filter("1=S1", "2=10", "3=120"));
             Assert.Equal("请输入100-500内50的倍数的值！", ex.Message);
+            Package.Layout(extraData: Package.Extra + "UPDATE T1 SET Length='[100~<grid2>00:50]';");
+            Assert.Equal("", Filter("1=S1").Item(3).Hint);
+            Assert.Equal(new[] { "10", "20" }, Filter("1=S1", "3=150").Item(2).Values);
         }
 
         [Fact]
@@ -169,6 +174,38 @@ namespace Galrarix.Api.Tests
             }
         }
 
+        static IEnumerable<string> BatchSteps(string extraData)
+        {
+            Package.Layout(withPrice: false, Package.Extra + extraData);
+            var reported = new List<string>();
+            using (var service = new ConfigService(Package.ProdId))
+            {
+                service.RaiseBatchBuildStepEvent((value, isCompleted) => reported.Add(value?.StepFileName));
+            }
+            return reported.SkipLast(1);
+        }
+
+        [Fact]
+        public void BatchCoversEditRangesOfEveryForm()
+        {
+            var editFirst = BatchSteps("UPDATE PKG_CFG SET IsBuy=0 WHERE ItemID<3; DELETE FROM T1 WHERE Size<>'10';");
+            Assert.Equal(new[] { "S1-10-100", "S1-10-500" }, new[] { editFirst.First(), editFirst.Last() });
+            Assert.Equal(9, editFirst.Count());
+            var openEnded = BatchSteps("DELETE FROM T1 WHERE Size<>'10'; UPDATE T1 SET Length='[320~:32]';");
+            Assert.Equal(new[] { "S1-10-320", "S1-10-21474720" }, new[] { openEnded.First(), openEnded.Last() });
+            Assert.Equal(6, openEnded.Count());
+            Assert.Equal(19, BatchSteps("UPDATE T1 SET Length='[100~<grid2>00:50]';").Count());
+        }
+
+        [Fact]
+        public void RepositoryReopensDataDbAfterAMissingPriceDb()
+        {
+            Package.Layout(withPrice: false);
+            using var repository = new ConfigRepository(Package.ProdId, false);
+            Assert.Null(repository.ChangeToPriceDB().GetParams());
+            Assert.NotNull(repository.ChangeToManualDB().GetParams());
+        }
+
         [Fact]
         public void ChangedOptionClearsTheChoicesThatNoLongerFit()
         {
@@ -195,6 +232,9 @@ namespace Galrarix.Api.Tests
             Package.Layout();
             Assert.Equal(ItemType.Combo, Filter("1=S1", "2=10", "3=150", "2001=A").Item(20).Type);
             Assert.Equal(ItemType.Hidden, Filter("1=S2", "2=30", "3=200", "2001=A").Item(20).Type);
+            Package.Layout(extraData: "UPDATE PKG_CFG SET ItemType='<grid1>=S1:combo|<grid1>=S2:edit' WHERE ItemID=2;");
+            using var service = new ConfigService(Package.ProdId);
+            Assert.Equal(ItemType.Hidden, service.GetBuyParams().Item(2).Type);
         }
 
         [Fact]
