@@ -120,7 +120,7 @@ namespace Galrarix.Api
         public static string GetProdMxPath(string prodid)
         {
             int ver = GetProdVersion(prodid);
-            return GetProdPath(prodid) + @"/mx/" + ver + @"/"; ;
+            return GetProdPath(prodid) + @"/mx/" + ver + @"/";
         }
         public static string GetRssPicPath(int picID, int picType)
         {
@@ -141,7 +141,7 @@ namespace Galrarix.Api
         public static string GetTempletPicPath(string TempletID, int CompID)
         {
             string path = FilePath + @"/Templet/" + TempletID+@"/Comp/";
-            path += @"" + Math.Ceiling((decimal)CompID / 1000) * 1000 + @"/" + CompID + @"/";
+            path += Math.Ceiling((decimal)CompID / 1000) * 1000 + @"/" + CompID + @"/";
             return path;
         }
 

@@ -52,7 +52,7 @@ namespace Galrarix.Api
             {
                 string dbPassWord = "<db-password>";
                 string con_str = string.Format("Data Source={0};Initial Catalog=sqlite;Integrated Security=True;Password={1};Max Pool Size=100;", dbPath, dbPassWord);
-                this.conn = (new SQLiteConnection(con_str)).OpenAndReturn();
+                this.conn = new SQLiteConnection(con_str).OpenAndReturn();
                 return true;
             }
             else
@@ -146,7 +146,7 @@ namespace Galrarix.Api
             string sql = "select ["+ (fieldName ?? "").Replace("]", "]]") + "] from ["+ (tableName ?? "").Replace("]", "]]") + "] limit 0,1";
             try
             {
-                DataSet ds = helper.Query(conn, sql);
+                helper.Query(conn, sql);
                 return true;
             }catch(Exception)
             {

@@ -201,7 +201,7 @@ namespace Galrarix.Api
             string stepPath = path + "/step/";
             return new CheckModelResult 
             {
-                ExistFeature = System.IO.File.Exists(path + "/mx.mdprt") ? 1 : 0,
+                ExistFeature = File.Exists(path + "/mx.mdprt") ? 1 : 0,
                 ExistStep = !Directory.Exists(stepPath) || Directory.GetFiles(stepPath).Length == 0 ? 0 : 1
             };
         }

@@ -106,7 +106,7 @@ namespace Galrarix.Api
                            primary key (ID)
                         )";
             this.ExecuteSql(sql);
-            var id = System.Guid.NewGuid().ToString();
+            var id = Guid.NewGuid().ToString();
             sql = "insert into PKG_EqStockIn (ID,SuppliersID,ManufacturersID,OutFacCode,DevCompID,DevProdID,DevSkuID,InNums,InDate,CreateUser,CreateDate,InStyle) " +
                   "values (@ID,@SuppliersID,@ManufacturersID,@OutFacCode,@DevCompID,@DevProdID,@DevSkuID,@InNums,@InDate,@CreateUser,@CreateDate,@InStyle);";
             var param = new SQLiteParameter[]
@@ -133,7 +133,7 @@ namespace Galrarix.Api
         /// </summary>
         public static void CreateSelectionDbFile(string dbfile)
         {
-            if (!System.IO.File.Exists(dbfile))
+            if (!File.Exists(dbfile))
                 SQLiteConnection.CreateFile(dbfile);
         }
 
@@ -258,7 +258,7 @@ namespace Galrarix.Api
         {
             // The folder path is split from the first two and next four characters of prodid, so
             // prodid must be at least six characters long.
-            var dbPath = Galrarix.Api.Config.FilePath + @"/pkg/" + prodid.Substring(0, 2) + @"/" + prodid.Substring(2, 4) + @"/" + prodid + @"/db/ProdSku.db";
+            var dbPath = Config.FilePath + @"/pkg/" + prodid.Substring(0, 2) + @"/" + prodid.Substring(2, 4) + @"/" + prodid + @"/db/ProdSku.db";
             return dbPath;
         }
 
@@ -268,7 +268,7 @@ namespace Galrarix.Api
         public static void CreateDbFile(string prodid)
         {
             var dbfile = GetDbFilePath(prodid);
-            if (!System.IO.File.Exists(dbfile))
+            if (!File.Exists(dbfile))
                 SQLiteConnection.CreateFile(dbfile);
         }
 
@@ -391,11 +391,11 @@ namespace Galrarix.Api
             string arr36 = "";
             while (val >= 36)
             {
-                arr36 = valstr[(int)(val % 36)] + arr36;
+                arr36 = valstr[val % 36] + arr36;
                 val = val / 36;
             }
             if (val >= 0)
-                arr36 = valstr[(int)(val)] + arr36;
+                arr36 = valstr[val] + arr36;
             return arr36;
         }
 
@@ -493,7 +493,7 @@ namespace Galrarix.Api
             var outInfo = entity.OutStockInfo;
             // The slip ID is a new GUID. The same value is written to
             // PKG_OutStockDetail.OutStockID, which links the detail row to the header.
-            var outStockId = System.Guid.NewGuid().ToString();
+            var outStockId = Guid.NewGuid().ToString();
             var sqlOut = $@"insert into PKG_OutStock(ID,ProdID,ProdName,SkuID,SkuName,Number,CreateUser,CreateTime,ModifyUser,ModifyTime,IsDelete,CompId,CompName)
                            values('{outStockId}','{SqlEscape(outInfo.ProdID)}','{SqlEscape(outInfo.ProdName)}','{SqlEscape(outInfo.SkuID)}','{SqlEscape(outInfo.SkuName)}','{outInfo.Number}',{outInfo.CreateUser},datetime('now'),{outInfo.ModifyUser},
                            datetime('now'),{outInfo.IsDelete},{outInfo.CompId},'{SqlEscape(outInfo.CompName)}');";
@@ -505,7 +505,7 @@ namespace Galrarix.Api
             if (!ExitsTable("PKG_OutStockDetail"))
             {
                 var index = 1;
-                var createSql = $"OutStockID varchar,";
+                var createSql = "OutStockID varchar,";
                 var insertValue = $"'{outStockId}',";
                 var fieldSql = "insert into Col_Field(colName,fieldName,type)values('{0}','{1}',{2});";
                 var insertSql = "";
@@ -558,7 +558,7 @@ namespace Galrarix.Api
                 var insertValue = $"'{outStockId}',";
                 var fieldSql = "insert into Col_Field(colName,fieldName,type)values('{0}','{1}',{2});";
                 var insertSql = "";
-                var col = $@"OutStockID,";
+                var col = "OutStockID,";
                 var updateCol = "";
                 entity.OutStockDetail.ForEach(x =>
                 {
@@ -689,7 +689,7 @@ namespace Galrarix.Api
         {
             if (!ExitsTable("Col_Field"))
                 return 0;
-            var sql = $"SELECT * FROM Col_Field ;";
+            var sql = "SELECT * FROM Col_Field ;";
             var dt = helper.Query(conn, sql).Tables[0];
             return dt.Rows.Count;
         }
@@ -701,7 +701,7 @@ namespace Galrarix.Api
         {
             if (!ExitsTable("Col_Field"))
                 return new DataTable();
-            var sql = $"SELECT * FROM Col_Field ;";
+            var sql = "SELECT * FROM Col_Field ;";
             var dt = helper.Query(conn, sql).Tables[0];
             return dt;
         }
@@ -711,7 +711,7 @@ namespace Galrarix.Api
         /// </summary>
         public void CreatePkgOutStock()
         {
-            var sql = $@"create table if not exists PKG_OutStock
+            var sql = @"create table if not exists PKG_OutStock
                         (
                            ID                   varchar,
                            ProdID               varchar,
@@ -736,7 +736,7 @@ namespace Galrarix.Api
         /// </summary>
         public void CreateCol_Field()
         {
-            var sql = $@"create table if not exists Col_Field
+            var sql = @"create table if not exists Col_Field
                         (
                           ID INTEGER ,
                           colName varchar,
@@ -906,7 +906,7 @@ namespace Galrarix.Api
             var conStr = string.Format("Data Source={0};Initial Catalog=sqlite;Integrated Security=True;Max Pool Size=100;Password=<db-password>;", dbfile);
             try
             {
-                return new SQLiteConnection(@conStr).OpenAndReturn();
+                return new SQLiteConnection(conStr).OpenAndReturn();
             }
             catch (Exception ex)
             {

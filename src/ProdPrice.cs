@@ -97,7 +97,7 @@ namespace Galrarix.Api
                     }
                     else
                     {
-                        price = string.Format(objMinVal + "~" + objMaxVal);
+                        price = objMinVal + "~" + objMaxVal;
                     }
                 }
                 else if (dt.Rows.Count == 1)

@@ -764,7 +764,6 @@ namespace Galrarix.Api
         private string FormatSqlString(string sql, out string order_field)
         {
             // Splits the SQL on its last "order" keyword and the first "by" after it.
-            int st = sql.IndexOf("select", StringComparison.OrdinalIgnoreCase);
             int end = sql.LastIndexOf("order", StringComparison.OrdinalIgnoreCase);
             int o_index = sql.IndexOf("by", end, StringComparison.OrdinalIgnoreCase);
             if (o_index < 0) throw new ArgumentException("SQL命令中未包含有效的排序字段！");
