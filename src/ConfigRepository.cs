@@ -13,11 +13,11 @@ namespace Galrarix.Api
         private SQLiteHelper helper;
         private SQLiteConnection conn = null;
         private bool? IsPriceDB = null;
-        public ConfigRepository(string prodid,bool IsPriceDB)
+        public ConfigRepository(string prodid,bool isPriceDb)
         {
             this.helper = new SQLiteHelper();
             this.prodid = prodid;
-            if (IsPriceDB)
+            if (isPriceDb)
                 ChangeToPriceDB();
             else
                 ChangeToManualDB();

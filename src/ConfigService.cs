@@ -1014,10 +1014,10 @@ namespace Galrarix.Api
         {
             // Finds "<gridN>" with 1 to 4 digits; Substring(5, len - 6) strips "<grid" and ">", so
             // "<grid12>" gives 12.
-            var matchs=Regex.Matches(gridString, @"[<]grid\d{1,4}[>]");
-            var ids = new int[matchs.Count];
+            var matches=Regex.Matches(gridString, @"[<]grid\d{1,4}[>]");
+            var ids = new int[matches.Count];
             int i = 0;
-            foreach(Match m in matchs){
+            foreach(Match m in matches){
                 var source=m.Value;
                 ids[i++]=int.Parse(source.Substring(5, source.Length - 6));
             }
@@ -1184,7 +1184,7 @@ namespace Galrarix.Api
             {
                 text = dal.GetParamJson();
             }
-            var prodParms = new ProdParams { Manual = text };
+            var prodParams = new ProdParams { Manual = text };
             bool lectotypeSuccess = false;
             var techInfos = GetBuyParamsInternal(ref lectotypeSuccess);
             FixedTable fixedT = new FixedTable();
@@ -1205,8 +1205,8 @@ namespace Galrarix.Api
                 values.Value.Add(string.Join(",", item.Values));
             }
             fixedT.Values.Add(values);
-            prodParms.Tables.Add(fixedT);
-            return prodParms;
+            prodParams.Tables.Add(fixedT);
+            return prodParams;
         }
 
         public void RaiseBatchBuildStepEvent(BatchBuildStepHandler BatchBuildStepEvent)
@@ -1250,7 +1250,7 @@ namespace Galrarix.Api
             }
             if (item.Type == ItemType.Edit)
             {
-                List<string> valuelList = new List<string>();
+                List<string> valueList = new List<string>();
                 foreach (string s in values)
                 {
                     int[] ranges = GetItemIntRange(s, ds_cfg, config.SelConfigs, new List<ItemValue>(), null, true);
@@ -1266,11 +1266,11 @@ namespace Galrarix.Api
                         var tempValue = (i / 100f).ToString("0.##");
                         // Several ranges can produce the same value, so each formatted value is
                         // recursed into once per item.
-                        if (!valuelList.Contains(tempValue))
+                        if (!valueList.Contains(tempValue))
                         {
                             key.Value = tempValue;
                             BuildStepValue(itemQueue, index + 1, ds_cfg, config, BatchBuildStepEvent);
-                            valuelList.Add(tempValue);
+                            valueList.Add(tempValue);
                         }
                     }
                 }

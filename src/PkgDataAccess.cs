@@ -440,14 +440,14 @@ namespace Galrarix.Api
         /// </summary>
         public string GetSkuFilterParaBySkuName(string dbfile, string skuname)
         {
-            string skuid = "";
+            string skuFilterParams = "";
             var sql = "SELECT SkuFilterParams FROM PKG_INFO_SKU where SkuName='" + SqlEscape(skuname) + "'";
             var dt = helper.Query(conn, sql).Tables[0];
             if (dt.Rows.Count > 0)
             {
-                skuid = dt.Rows[0][0].ToString();
+                skuFilterParams = dt.Rows[0][0].ToString();
             }
-            return skuid;
+            return skuFilterParams;
         }
 
         /// <summary>

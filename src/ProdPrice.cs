@@ -49,9 +49,9 @@ namespace Galrarix.Api
             var isExists = Convert.ToBoolean(result);
             if (isExists)
             {
-                var temp = FilterItem(listItemValue);
+                var priceItems = FilterItem(listItemValue);
                 var stb = new StringBuilder("select 价格 from PKG_PRICE_DETAIL WHERE ");
-                foreach (var item in temp)
+                foreach (var item in priceItems)
                 {
                     //判断值为空直接过滤
                     if (string.IsNullOrEmpty(item.Value))
@@ -86,9 +86,9 @@ namespace Galrarix.Api
 
                     // Prices are stored as text, so rows are sorted numerically; as text, "900"
                     // would sort after "1000".
-                    var dtSortView = dt.AsEnumerable().OrderBy(c => double.Parse(c.Field<string>("价格"))).ToList();
-                    object objMinVal = dtSortView.FirstOrDefault()[0];
-                    object objMaxVal = dtSortView.LastOrDefault()[0];
+                    var sortedRows = dt.AsEnumerable().OrderBy(c => double.Parse(c.Field<string>("价格"))).ToList();
+                    object objMinVal = sortedRows.FirstOrDefault()[0];
+                    object objMaxVal = sortedRows.LastOrDefault()[0];
                     // Several matching rows with the same price give a single price, not a range
                     // like "500~500".
                     if (objMinVal.ToString() == objMaxVal.ToString())
@@ -169,7 +169,7 @@ namespace Galrarix.Api
                 return listItemValue;
             }
 
-            var temp = new List<ItemValue>();
+            var priceItems = new List<ItemValue>();
             var sql = "PRAGMA table_info(PKG_PRICE_DETAIL);";
             var dt = _helper.Query(sql).Tables[0];
             foreach (var item in listItemValue)
@@ -179,10 +179,10 @@ namespace Galrarix.Api
                 // the _Min and _Max columns used for edit items.
                 if (dt.Select("name='" + name + "' OR name like '" + name + "_%'").Length > 0)
                 {
-                    temp.Add(item);
+                    priceItems.Add(item);
                 }
             }
-            return temp;
+            return priceItems;
         }
         
     }

@@ -73,12 +73,12 @@ namespace Galrarix.Api
         private void GetList(string table, int itemId, List<int> list, int initItemId)
         {
             // Forward direction: the values that this item depends on.
-            var item1s = items.Where(x => x.Table == table && x.ItemID == itemId).Select(x => x.RelyItemID);
+            var relyIds = items.Where(x => x.Table == table && x.ItemID == itemId).Select(x => x.RelyItemID);
             // Reverse direction: the items that depend on this value. Union merges both directions
             // and drops values that appear in both. For pairs (1→2) and (3→1), asking for 1 gives
             // [2, 3].
-            item1s = items.Where(x => x.Table == table && x.RelyItemID == itemId).Select(x => x.ItemID).Union(item1s);
-            foreach (var item in item1s)
+            relyIds = items.Where(x => x.Table == table && x.RelyItemID == itemId).Select(x => x.ItemID).Union(relyIds);
+            foreach (var item in relyIds)
             {
                 // Filters out the starting item and any value already in the list, so the result
                 // holds no duplicates.
@@ -95,8 +95,8 @@ namespace Galrarix.Api
         /// </summary>
         public List<int> GetListByNoBuy(string table, int itemId)
         {
-            var item1s = normalItems.Where(x => x.Table == table && x.ItemID == itemId).Select(x => x.RelyItemID);
-            return item1s.ToList();
+            var relyIds = normalItems.Where(x => x.Table == table && x.ItemID == itemId).Select(x => x.RelyItemID);
+            return relyIds.ToList();
         }
     }
 }

@@ -30,11 +30,11 @@ namespace Galrarix.Api
         /// </summary>
         public static SQLiteHelper GetPriceHelper(string prodid)
         {
-            var sqes = new SQLiteHelper();
+            var helper = new SQLiteHelper();
             string file = Config.GetProdPath(prodid) + "/db/ProdSku.db";
             string pwd = "<db-password>";
-            sqes.ConnectionString = string.Format(@"Data Source={0};Initial Catalog=sqlite;Integrated Security=True;Password={1};Max Pool Size=100;", file, pwd);
-            return sqes;
+            helper.ConnectionString = string.Format(@"Data Source={0};Initial Catalog=sqlite;Integrated Security=True;Password={1};Max Pool Size=100;", file, pwd);
+            return helper;
         }
 
         #region Connection String
@@ -438,10 +438,10 @@ namespace Galrarix.Api
             if (count <= 0) count = 1;
             // Rows to skip. For example, page 3 with size 20 gives offset 40, so rows 41 to 60 are
             // returned.
-            int last = (page - 1) * count;
+            int offset = (page - 1) * count;
             // LIMIT/OFFSET is appended after the ORDER BY clause, so sql must not already contain
             // its own LIMIT.
-            string new_sql = sql + string.Format(" limit {0} offset {1} ", count, last);
+            string new_sql = sql + string.Format(" limit {0} offset {1} ", count, offset);
             return Query(conn, new_sql, parameters);
         }
 
@@ -535,8 +535,8 @@ namespace Galrarix.Api
             FormatSqlString(sql, out order_field);
             if (page <= 0) page = 1;
             if (count <= 0) count = 1;
-            int last = (page - 1) * count;
-            string new_sql = sql + string.Format(" limit {0} offset {1} ", count, last);
+            int offset = (page - 1) * count;
+            string new_sql = sql + string.Format(" limit {0} offset {1} ", count, offset);
             // The total counts every row of the original, unpaged query by wrapping it as a
             // subquery. The same parameters are bound again for the page query, which works
             // because `Single` clears them from its command.
@@ -625,11 +625,11 @@ namespace Galrarix.Api
                 this.PrepareCommand(cmd, null, conn, sql, parameters);
                 // CloseConnection makes closing the reader also close the connection, including
                 // one passed in by the caller.
-                var sdt = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                var reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
                 // Clearing parameters right after ExecuteReader does not affect the rows the
                 // reader returns.
                 cmd.Parameters.Clear();
-                return sdt;
+                return reader;
             }
         }
         #endregion
