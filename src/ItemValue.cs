@@ -37,8 +37,7 @@ namespace Galrarix.Api
         public bool IsLectotype { get; set; } = false;
 
         /// <summary>
-        /// These internal members link the item back to its source table and field and record its
-        /// price and public flags. They are not part of the public surface.
+        /// Set when nothing narrowed the item's value list, so other items skip it as a filter.
         /// </summary>
         internal bool IsWholeValue { get; set; } = false;
 
@@ -47,6 +46,9 @@ namespace Galrarix.Api
         public List<string> Values { get; set; }
 
         #region For System Internal
+
+        // These internal members link the item back to its source table and field and record its
+        // price and public flags. They are not part of the public surface.
 
         internal string Table { get; set; }
 
